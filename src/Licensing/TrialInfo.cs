@@ -1,0 +1,10 @@
+namespace BatteryOnPC.Core.Licensing;
+
+public enum TrialStatus
+{
+    Active,
+    Expired,
+}
+
+/// <summary>The trial's state as TrialDecision.Decide judges it.</summary>
+public sealed record TrialInfo(TrialStatus Status, DateTimeOffset EndUtc, int DaysRemaining);
