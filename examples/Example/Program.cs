@@ -27,7 +27,8 @@ for (var i = 0; i < polls.Length; i++)
 
     var slots = IconAssignment.Assign(result.Controllers, owners, shown);
     var shared = IconAssignment.SharedModels(result.Controllers, owners);
-    var icons = slots.Select(c => c is null ? "-" : c.Identity + (shared.Contains(ControllerInfo.ModelOf(c.Identity)) ? " (shared model)" : ""));
+    var icons = slots.Select(c => c is null ? "-"
+        : c.Identity + (shared.Contains(ControllerInfo.ModelOf(c.Identity)) ? " (shared model)" : ""));
     Console.WriteLine($"  slots: {string.Join(" | ", icons)}");
 }
 

@@ -1,5 +1,6 @@
 namespace BatteryOnPC.Core.Licensing;
 
+/// <summary>Whether the trial still runs.</summary>
 public enum TrialStatus
 {
     Active,
