@@ -59,13 +59,13 @@ public static class IconAssignment
             }
 
             // An owner equal to its own ModelOf value is a model-only owner. It takes the first
-            // untaken controller of that model, in list order.
+            // untaken controller of that model that no slot owns exactly, in list order.
             if (!byIdentity.TryGetValue(id, out var found) && ControllerInfo.ModelOf(id) == id)
             {
-                // Propriétaire réduit au modèle seul : un contrôleur de ce modèle, pas encore placé,
-                // peut reprendre le slot.
+                // Propriétaire réduit au modèle seul : un contrôleur de ce modèle, pas encore placé ni
+                // propriétaire exact d'un autre slot, peut reprendre le slot.
                 found = listOrder
-                    .Where(x => !taken.Contains(x) && ControllerInfo.ModelOf(x) == id)
+                    .Where(x => !taken.Contains(x) && !owners.Contains(x) && ControllerInfo.ModelOf(x) == id)
                     .Select(x => byIdentity[x])
                     .FirstOrDefault();
             }

@@ -32,6 +32,12 @@ public sealed class IconAssignmentTests
 
         Assert.Equal(new[] { "Pad|7", "Stick|2" }, slots.Select(s => s?.Identity));
         Assert.Equal(new[] { "Pad|7", "Stick|1" }, owners);
+
+        // A controller that a later slot owns exactly stays with that slot.
+        owners = ["Pad", "Pad|7"];
+        slots = IconAssignment.Assign([C("Pad|7", 60)], owners, [null, null]);
+        Assert.Equal(new[] { null, "Pad|7" }, slots.Select(s => s?.Identity));
+        Assert.Equal(new[] { "Pad", "Pad|7" }, owners);
     }
 
     [Fact]
