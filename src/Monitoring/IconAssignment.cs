@@ -90,7 +90,8 @@ public static class IconAssignment
             // Slot sans propriétaire retrouvé : on reprend le contrôleur qu'affichait ce slot au tour
             // précédent s'il est encore disponible, plutôt que d'y placer un autre contrôleur.
             var prev = shownBefore[i];
-            // Only slots whose owner is absent, or not present at all, reach this step.
+            // Only slots that the owner pass left empty reach this step: no owner, a repeated owner,
+            // or an owner not found.
             if (prev is not null && !taken.Contains(prev) && byIdentity.TryGetValue(prev, out var same))
             {
                 slots[i] = same;
